@@ -51,7 +51,7 @@ namespace MelviRix.DeviceStandIn
         }
 
         /// <summary>
-        /// The answer to a command line, or null for none.
+        /// The answer to a command line.
         /// </summary>
         protected abstract string Answer(string line);
 
@@ -61,11 +61,7 @@ namespace MelviRix.DeviceStandIn
             {
                 while (true)
                 {
-                    string answer = Answer(devicePort.ReadLine());
-                    if (answer != null)
-                    {
-                        devicePort.WriteLine(answer);
-                    }
+                    devicePort.WriteLine(Answer(devicePort.ReadLine()));
                 }
             }
             catch (Exception) //<< the port is closed
