@@ -193,11 +193,11 @@ namespace MelviRix.LibMeasureDevice
                 if (items.Length == 9)
                 {
                     // return: Voltage ACDC
-                    double.TryParse(items[2], out voltage);
+                    double.TryParse(items[2], System.Globalization.CultureInfo.InvariantCulture, out voltage);
                     voltage = 1000 * voltage;
 
                     // return: Current true
-                    double.TryParse(items[4], out current);
+                    double.TryParse(items[4], System.Globalization.CultureInfo.InvariantCulture, out current);
 
                     // return: Enumerated status code
                     int statusCode = 0;
@@ -395,14 +395,14 @@ namespace MelviRix.LibMeasureDevice
             if (res)
             {
                 double desiredVoltage = voltage / 1000.0;
-                string cmd = string.Format("STEP:ACW:VOLT {0}", desiredVoltage.ToString("0.000"));
+                string cmd = string.Format("STEP:ACW:VOLT {0}", desiredVoltage.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture));
                 res = SendSetting(cmd);
             }
 
             //set time
             if (res)
             {
-                string cmd = string.Format("STEP:ACW:TTIM {0}", timeSeconds.ToString("000.0"));
+                string cmd = string.Format("STEP:ACW:TTIM {0}", timeSeconds.ToString("000.0", System.Globalization.CultureInfo.InvariantCulture));
                 res = SendSetting(cmd);
             }            
 

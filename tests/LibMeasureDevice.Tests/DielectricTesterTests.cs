@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -45,6 +46,7 @@ namespace MelviRix.LibMeasureDevice.Tests
         [Fact]
         public void TestPassesThroughTheLoadAndTheFileIsEditedAfter()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); //<< a comma decimal separator
             DielectricTester tester = Connect(new DielectricStandIn(1e6));
             Assert.Equal(CommStatus.Normal, tester.GetCommStatus());
             Assert.True(tester.TestCommValidity());
