@@ -843,7 +843,7 @@ namespace MelviRix.LibMeasureDevice
             {
                 // extract the value
                 valueString = text.Substring(1);
-                res = double.TryParse(valueString, out value);
+                res = double.TryParse(valueString, System.Globalization.CultureInfo.InvariantCulture, out value);
             }
 
             return res;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -117,6 +118,7 @@ namespace MelviRix.LibMeasureDevice.Tests
         [Fact]
         public void ReadingPrefixesGiveTheirStatusAndAFailedReadIsRecorded()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); //<< a comma decimal separator
             Open();
             Dictionary<char, InsulationDataStatus> prefixes = new Dictionary<char, InsulationDataStatus>
             {
@@ -131,8 +133,8 @@ namespace MelviRix.LibMeasureDevice.Tests
                 Assert.True(tester.StartTestTask(500, 0.2));
                 Assert.True(tester.StopTestTask());
                 Assert.True(tester.GetTestResult(out _, out InsulationDataStatus voltsStatus,
-                    out double megaOhms, out InsulationDataStatus resistanceStatus, out _, out InsulationDataStatus darStatus));
-                Assert.Equal((prefix.Value, prefix.Value, prefix.Value, 200.0), (voltsStatus, resistanceStatus, darStatus, megaOhms));
+                    out double megaOhms, out InsulationDataStatus resistanceStatus, out double dar, out InsulationDataStatus darStatus));
+                Assert.Equal((prefix.Value, prefix.Value, prefix.Value, 200.0, 1.5), (voltsStatus, resistanceStatus, darStatus, megaOhms, dar));
             }
 
             meter.Reading = "*500; 2E+8; 1";
