@@ -524,7 +524,7 @@ namespace MelviRix.LibMeasureDevice
             res = GetStatusCode(out code);
             if (res)
             {
-                BitVector32 bv = new BitVector32((int)code);
+                BitVector32 bv = new BitVector32(code);
                 int mask = BitVector32.CreateMask();
                 for(int i=0; i<bitPos; i++)
                 {
@@ -574,7 +574,7 @@ namespace MelviRix.LibMeasureDevice
                         byte[] totalData = new byte[10 * 3];
                         for (int i=0; i<3; i++)
                         {
-                            BitConverter.GetBytes((int)0x0A00).CopyTo(totalData, i * 10);
+                            BitConverter.GetBytes((int)Data.Core.DataStatus._readFailed << 8).CopyTo(totalData, i * 10);
                             BitConverter.GetBytes(values[i]).CopyTo(totalData, i * 10 + 2);
                         }                        
                         dataProvider.AppendData(dataProvider.NextNo, totalData);
