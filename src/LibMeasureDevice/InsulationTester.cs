@@ -548,10 +548,10 @@ namespace MelviRix.LibMeasureDevice
             ConstructDataProvider(testVoltage, interval);
 
             //start monitor until stop flag is set
-            DateTime now = dataProvider.OriginTime;
+            DateTime nextTime = dataProvider.OriginTime;
             while (!monitorStopFlag)
             {
-                if (DateTime.Now > now)
+                if (DateTime.Now > nextTime)
                 {
                     //read data from device
                     double[] values = new double[3] { 0.0, 0.0, 0.0 };
@@ -581,7 +581,7 @@ namespace MelviRix.LibMeasureDevice
                     }
 
                     //calc the next time
-                    now = dataProvider.OriginTime.AddSeconds(dataProvider.DataNum * dataProvider.Interval);
+                    nextTime = dataProvider.OriginTime.AddSeconds(dataProvider.DataNum * dataProvider.Interval);
 
                     //<< notice event
                     if (OnDataUpdated!=null)
