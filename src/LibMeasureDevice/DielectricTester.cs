@@ -100,12 +100,7 @@ namespace MelviRix.LibMeasureDevice
         /// <returns>Work done or not</returns>
         public bool TestCommand(string cmd, out string response)
         {
-            bool res = false;
-            if (SendAndReceive(cmd, out response))
-            {
-                res = true;
-            }
-            return res;
+            return SendAndReceive(cmd, out response);
         }
 
         /// <summary>
@@ -389,7 +384,7 @@ namespace MelviRix.LibMeasureDevice
             bool res = false;
 
             //set test mode to AC
-            res = SendSetting(string.Format("STEP:MODE:ACW"));
+            res = SendSetting("STEP:MODE:ACW");
 
             //set voltage 
             if (res)

@@ -130,8 +130,7 @@ namespace MelviRix.LibMeasureDevice
         public bool TestCommValidity()
         {
             short code = 0;
-            bool res = GetStatusCode(out code);
-            return res;
+            return GetStatusCode(out code);
         }
 
         /// <summary>
